@@ -37,7 +37,7 @@ internal class RecorderCheck
         {
             if (args.Length > 0)
             {
-                File.WriteAllText(args[0], exception.ToString());
+                try { File.WriteAllText(args[0], exception.ToString()); } catch { }
             }
             // Any failure, including an error writing the pass file, gives exit code 10.
             return 10;
