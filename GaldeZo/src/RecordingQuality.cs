@@ -15,9 +15,9 @@ namespace GaldeZo
             if (region.Width < 2 || region.Height < 2) throw new ArgumentException("녹화 영역이 너무 작아요.");
             // The scale never exceeds 1, so small regions are never enlarged. For example,
             // 2560×1440 at quality 0 gives min(1280/2560, 720/1440) = 0.5.
-            double limit = quality == 2 ? 1 : Math.Min(1, Math.Min((quality == 0 ? 1280.0 : 1920.0) / region.Width, (quality == 0 ? 720.0 : 1080.0) / region.Height));
+            double scale = quality == 2 ? 1 : Math.Min(1, Math.Min((quality == 0 ? 1280.0 : 1920.0) / region.Width, (quality == 0 ? 720.0 : 1080.0) / region.Height));
             // Each side is rounded down to an even number, at least 2, so 0.5 × 1001 becomes 500.
-            return new Size(Math.Max(2, (int)(region.Width * limit) / 2 * 2), Math.Max(2, (int)(region.Height * limit) / 2 * 2));
+            return new Size(Math.Max(2, (int)(region.Width * scale) / 2 * 2), Math.Max(2, (int)(region.Height * scale) / 2 * 2));
         }
     }
 }
