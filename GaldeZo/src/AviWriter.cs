@@ -49,8 +49,7 @@ namespace GaldeZo
 
         public void Add(byte[] jpeg)
         {
-            long offset = w.BaseStream.Position - moviType;
-            offsets.Add(checked((uint)offset));
+            offsets.Add(checked((uint)(w.BaseStream.Position - moviType)));
             sizes.Add((uint)jpeg.Length);
             Four("00dc");
             w.Write(jpeg.Length);

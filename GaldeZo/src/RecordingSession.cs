@@ -36,15 +36,14 @@ namespace GaldeZo
                 // top-left corner.
                 Rectangle part = Rectangle.Intersect(region, screen.Bounds);
                 if (part.Width <= 0 || part.Height <= 0) continue;
-                var source = new DisplayRecordingSource(screen.DeviceName)
+                sources.Add(new DisplayRecordingSource(screen.DeviceName)
                 {
                     SourceRect = new ScreenRect(part.Left - screen.Bounds.Left, part.Top - screen.Bounds.Top, part.Width, part.Height),
                     Position = new ScreenPoint(part.Left - region.Left, part.Top - region.Top),
                     OutputSize = new ScreenSize(part.Width, part.Height),
                     IsCursorCaptureEnabled = true,
                     IsVideoCaptureEnabled = true
-                };
-                sources.Add(source);
+                });
             }
             // Reached when the region lies wholly outside every screen's bounds.
             if (sources.Count == 0) throw new ArgumentException("녹화할 화면을 찾지 못했어요.");
