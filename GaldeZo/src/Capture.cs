@@ -35,12 +35,12 @@ namespace GaldeZo {
         public struct POINT { public int X, Y; }
         public sealed class WindowEntry { public IntPtr Handle; public string Title; public override string ToString() { return Title; } }
 
-        public static System.Windows.Media.Imaging.BitmapSource ToSource(System.Drawing.Bitmap bitmap) {
+        public static BitmapSource ToSource(System.Drawing.Bitmap bitmap) {
             IntPtr h = bitmap.GetHbitmap();
             // GetHbitmap allocates a GDI object that the garbage collector does not track, so it
             // is deleted even if the conversion throws. Freezing lets the source be used from
             // other threads.
-            try { var s = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(h, IntPtr.Zero, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions()); s.Freeze(); return s; } finally { DeleteObject(h); }
+            try { var s = Imaging.CreateBitmapSourceFromHBitmap(h, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions()); s.Freeze(); return s; } finally { DeleteObject(h); }
         }
         public static System.Drawing.Rectangle Desktop { get { return System.Windows.Forms.SystemInformation.VirtualScreen; } }
         public static System.Drawing.Bitmap Grab(System.Drawing.Rectangle r) {
@@ -50,13 +50,13 @@ namespace GaldeZo {
             try { using (var g = System.Drawing.Graphics.FromImage(bitmap)) g.CopyFromScreen(r.Left, r.Top, 0, 0, r.Size, System.Drawing.CopyPixelOperation.SourceCopy); return bitmap; }
             catch { bitmap.Dispose(); throw; }
         }
-        public static System.Windows.Media.Imaging.BitmapSource Capture(System.Drawing.Rectangle r) { using (System.Drawing.Bitmap b = Grab(r)) return ToSource(b); }
+        public static BitmapSource Capture(System.Drawing.Rectangle r) { using (System.Drawing.Bitmap b = Grab(r)) return ToSource(b); }
         public static System.Drawing.Rectangle Bounds(IntPtr h) {
-            RECT r; int size = Marshal.SizeOf(typeof(RECT));
+            RECT r;
             // A nonzero result means the DWM query failed, so GetWindowRect supplies the bounds
             // instead. The result is clipped to the virtual desktop, and a window lying wholly
             // off-screen comes back as an empty rectangle.
-            if (DwmGetWindowAttribute(h, 9, out r, size) != 0) GetWindowRect(h, out r);
+            if (DwmGetWindowAttribute(h, 9, out r, Marshal.SizeOf(typeof(RECT))) != 0) GetWindowRect(h, out r);
             return System.Drawing.Rectangle.Intersect(Desktop, System.Drawing.Rectangle.FromLTRB(r.Left, r.Top, r.Right, r.Bottom));
         }
         public static List<WindowEntry> Windows(IntPtr exclude) {
@@ -126,7 +126,7 @@ namespace GaldeZo {
         static Pen dark = new Pen(B("#463529"), 6);
         static void Line(DrawingContext d, double x, double y, double a, double b, Pen p) { d.DrawLine(p, new Point(x, y), new Point(a, b)); }
         static void Eye(DrawingContext d, double x, double y) { d.DrawEllipse(B("#463529"), null, new Point(x, y), 5, 8); }
-        static void Curve(DrawingContext d, double x, double y, double a, double b, double c, double e, Pen pen) { var g = new StreamGeometry(); using (var x2 = g.Open()) { x2.BeginFigure(new Point(x, y), false, false); x2.QuadraticBezierTo(new Point(a, b), new Point(c, e), true, false); } d.DrawGeometry(null, pen, g); }
+        static void Curve(DrawingContext d, double x, double y, double a, double b, double c, double e, Pen pen) { var g = new StreamGeometry(); using (var context = g.Open()) { context.BeginFigure(new Point(x, y), false, false); context.QuadraticBezierTo(new Point(a, b), new Point(c, e), true, false); } d.DrawGeometry(null, pen, g); }
         /// <summary>
         /// The path is laid out in a 100-unit box, and size/100 scales it. A size of 31 gives a
         /// 31-unit heart with its corner at (x, y). Both pushes need a matching Pop.
@@ -207,7 +207,7 @@ namespace GaldeZo {
             // A short read means the file shrank after it was parsed.
             if (index < 0 || index >= Count) throw new ArgumentOutOfRangeException("index"); reader.BaseStream.Position = positions[index]; byte[] bytes = reader.ReadBytes(lengths[index]); if (bytes.Length != lengths[index]) throw new EndOfStreamException();
             // OnLoad decodes the image before the MemoryStream is disposed.
-            using (var stream = new System.IO.MemoryStream(bytes)) { var bitmap = new System.Windows.Media.Imaging.BitmapImage(); bitmap.BeginInit(); bitmap.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad; bitmap.StreamSource = stream; bitmap.EndInit(); bitmap.Freeze(); return bitmap; }
+            using (var stream = new MemoryStream(bytes)) { var bitmap = new BitmapImage(); bitmap.BeginInit(); bitmap.CacheOption = BitmapCacheOption.OnLoad; bitmap.StreamSource = stream; bitmap.EndInit(); bitmap.Freeze(); return bitmap; }
         }
         public void Dispose() { reader.Dispose(); }
     }
